@@ -186,18 +186,15 @@ static int writeNamed(const char* dir, const char* base, const char* suffix, con
 static int dumpSolids(const Model* m, const char* dir, const char* base, int fmt, double scale)
 {
   static const char* suffixes[] = { ".step", "_featured.step", ".gltf", "_featured.gltf" };
+  Buf gltf = {0};
+  put(&gltf, "{\"asset\": {\"version\": \"2.0\"}, \"scene\": 0, \"scenes\": [{\"nodes\": [0]}], \"nodes\": [{\"name\": ");
+  putString(&gltf, base);
+  put(&gltf, ", \"scale\": [%.15g, %.15g, %.15g]}]}\n", scale, scale, scale);
   int ok = isGood(m) && (fmt & SOLID_FMT_ALL);
   for (int i = 0; ok && i < 4; ++i)
-  {
-    if (!(fmt & (1 << i)))
-      continue;
-    Buf gltf = {0};
-    put(&gltf, "{\"asset\": {\"version\": \"2.0\"}, \"scene\": 0, \"scenes\": [{\"nodes\": [0]}], \"nodes\": [{\"name\": ");
-    putString(&gltf, base);
-    put(&gltf, ", \"scale\": [%.15g, %.15g, %.15g]}]}\n", scale, scale, scale);
-    ok = writeNamed(dir, base, suffixes[i], i < 2 ? m->text : gltf.s);
-    free(gltf.s);
-  }
+    if (fmt & (1 << i))
+      ok = writeNamed(dir, base, suffixes[i], i < 2 ? m->text : gltf.s);
+  free(gltf.s);
   return ok;
 }
 
