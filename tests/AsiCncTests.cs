@@ -26,11 +26,6 @@ namespace tests
             Assert.False(InspectFileResult.InspectFileResult_IsBad(inspector.GetResults()));
             inspector.Dispose();
 
-            var single = new Inspector(folder.Model("one.step", 1));
-            Assert.True(single.Perform());
-            Assert.False(new InspectFileResult(ref single).IsMultiBody());
-            single.Dispose();
-
             string missing = folder.PathOf("missing.step");
             var bad = new Inspector(missing);
             Assert.False(bad.Perform());

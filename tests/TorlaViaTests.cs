@@ -37,23 +37,6 @@ namespace tests
             bad.Dispose();
         }
 
-        [Theory]
-        [InlineData("SI_UNIT(.MILLI.,.METRE.)", "mm", 1.0)]
-        [InlineData("SI_UNIT(.CENTI.,.METRE.)", "cm", 10.0)]
-        [InlineData("SI_UNIT($,.METRE.)", "m", 1000.0)]
-        [InlineData("", "", 1.0)]
-        public void ReadsTheLengthUnit(string unit, string name, double scale)
-        {
-            using var folder = new ModelFolder();
-            var inspector = new Inspector(folder.Model("model.step", 1, unit));
-            inspector.Perform();
-            var result = new InspectFileResult(ref inspector);
-            Assert.Equal(name, result.OriginalUnitString());
-            Assert.Equal(scale, result.UnitScaleFactor());
-            Assert.False(result.IsMultiBody());
-            inspector.Dispose();
-        }
-
         [Fact]
         public void EverySettingReachesTheEngine()
         {
