@@ -137,9 +137,9 @@ const char* InspectFileResult_DumpJSONtoString(Inspector* in, int dumpAAG)
   return in->json;
 }
 
-int InspectFileResult_DumpBodies(Inspector* in, const char* dirname, const char* basename, int fmt)
+int InspectFileResult_DumpBodies(Inspector* in, const char* dirname, const char* basename, int fmt, double gltfScaleCoeff)
 {
-  return dumpBodies(&in->model, dirname, basename, fmt, 1.0);
+  return dumpBodies(&in->model, dirname, basename, fmt, gltfScaleCoeff);
 }
 
 double InspectFileResult_ElapsedTime(Inspector* in)     { return in->model.elapsed; }

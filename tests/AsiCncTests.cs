@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using asiCnc;
@@ -10,6 +11,14 @@ namespace tests
         private static JsonElement Json(InspectFileResult result, bool dumpAAG = false)
         {
             return JsonDocument.Parse(result.DumpJSON(dumpAAG)).RootElement;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static InspectFileResult ResultOfADroppedInspector(string file)
+        {
+            var inspector = new Inspector(file);
+            inspector.Perform();
+            return new InspectFileResult(ref inspector);
         }
 
         [Fact]
@@ -25,6 +34,11 @@ namespace tests
             Assert.True(result.IsMultiBody());
             Assert.False(InspectFileResult.InspectFileResult_IsBad(inspector.GetResults()));
             inspector.Dispose();
+
+            var orphan = ResultOfADroppedInspector(file);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(file, orphan.Filename());
 
             string missing = folder.PathOf("missing.step");
             var bad = new Inspector(missing);
@@ -135,6 +149,9 @@ namespace tests
             Assert.True(result.DumpBodies(folder.Dir, "body", InspectFileResult.OutputSolidFmt.OutputSolidFmt_STEP, 1.0));
             Assert.Equal(new[] { "body_1.step", "body_2.step" },
                          Directory.GetFiles(folder.Dir, "body*").Select(Path.GetFileName).Order());
+            Assert.True(result.DumpBodies(folder.Dir, "scaled", InspectFileResult.OutputSolidFmt.OutputSolidFmt_GLTF, 0.001));
+            var node = JsonDocument.Parse(File.ReadAllText(folder.PathOf("scaled_2.gltf"))).RootElement.GetProperty("nodes")[0];
+            Assert.Equal(0.001, node.GetProperty("scale")[0].GetDouble());
             Assert.False(result.DumpAssembly(folder.Dir, "none", 0));
             Assert.False(result.DumpAssembly(folder.PathOf("no/such/dir"), "asm", InspectFileResult.OutputSolidFmt.OutputSolidFmt_STEP));
             inspector.Dispose();

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using torlaVia;
@@ -10,6 +11,24 @@ namespace tests
         private static JsonElement Json(InspectFileResult result, bool dumpAAG = false, bool dumpSegments = false)
         {
             return JsonDocument.Parse(result.DumpJSON(dumpAAG, dumpSegments)).RootElement;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static InspectFileResult ResultOfADroppedInspector(string file)
+        {
+            var inspector = new Inspector(file);
+            inspector.Perform();
+            return new InspectFileResult(ref inspector);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SetACountingKFunction(Inspector inspector, List<(double, double)> calls)
+        {
+            inspector.SetKFunction((radius, thickness) =>
+            {
+                calls.Add((radius, thickness));
+                return Defaults.kFactor;
+            });
         }
 
         [Fact]
@@ -26,6 +45,11 @@ namespace tests
             Assert.Equal("inch", result.OriginalUnitString());
             Assert.Equal(25.4, result.UnitScaleFactor());
             inspector.Dispose();
+
+            var orphan = ResultOfADroppedInspector(file);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(file, orphan.Filename());
 
             string missing = folder.PathOf("missing.step");
             var bad = new Inspector(missing);
@@ -89,17 +113,13 @@ namespace tests
             using var folder = new ModelFolder();
             var inspector = new Inspector(folder.Model("two.step", 2));
             var calls = new List<(double, double)>();
-            Inspector.FuncDoubleDoubleDouble kFunction = (radius, thickness) =>
-            {
-                calls.Add((radius, thickness));
-                return Defaults.kFactor;
-            };
-            inspector.SetKFunction(kFunction);
+            SetACountingKFunction(inspector, calls);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.Empty(calls);
             inspector.Perform();
             Assert.Equal(new[] { (2.0, 1.0) }, calls);
             Assert.Equal(Defaults.kFactor, Json(new InspectFileResult(ref inspector)).GetProperty("kFactor").GetDouble());
-            GC.KeepAlive(kFunction);
             inspector.Dispose();
         }
 

@@ -19,10 +19,12 @@ namespace asiCnc
                                    };
 
         /// <summary>
-        /// Borrowed from the inspector, so this object must not outlive the Inspector it was built
-        /// from.
+        /// Borrowed from the inspector, which is held below so that it is not finalized while this
+        /// object is used; it must not be used once that Inspector is disposed.
         /// </summary>
         private readonly IntPtr _inspectFileResultPtr;
+
+        private readonly Inspector _inspector;
 
         [DllImport("asiCncWrapper")]
         public static extern bool InspectFileResult_Match( IntPtr actualInspectorFileResult
@@ -40,7 +42,7 @@ namespace asiCnc
         public static extern bool InspectFileResult_DumpAssembly(IntPtr inspectorFileResult, string dirname, string basename, int fmt);
 
         [DllImport("asiCncWrapper")]
-        public static extern bool InspectFileResult_DumpBodies(IntPtr inspectorFileResult, string dirname, string basename, int fmt);
+        public static extern bool InspectFileResult_DumpBodies(IntPtr inspectorFileResult, string dirname, string basename, int fmt, double gltfScaleCoeff);
 
         [DllImport("asiCncWrapper")]
         public static extern bool InspectFileResult_IsMultiBody(IntPtr inspectorFileResult);
@@ -68,11 +70,12 @@ namespace asiCnc
         public static extern bool InspectFileResult_StatusCodes(IntPtr inspectorFileResult, ref IntPtr array);
 
         /// <summary>
-        /// Only the result pointer is taken; the inspector must stay undisposed while this object
-        /// is used.
+        /// The inspector is held so that it outlives this object; it must stay undisposed while
+        /// this object is used.
         /// </summary>
         public InspectFileResult(ref Inspector inspector)
         {
+            _inspector = inspector;
             _inspectFileResultPtr = inspector.GetResults();
         }
 
@@ -94,8 +97,7 @@ namespace asiCnc
 
         public bool DumpBodies(string dirname, string basename, OutputSolidFmt fmt, double gltfScaleCoeff)
         {
-            // The gltfScaleCoeff argument is not passed to the native call.
-            return InspectFileResult_DumpBodies(_inspectFileResultPtr, dirname, basename, (int)fmt);
+            return InspectFileResult_DumpBodies(_inspectFileResultPtr, dirname, basename, (int)fmt, gltfScaleCoeff);
         }
 
         public bool IsMultiBody()

@@ -12,6 +12,7 @@ namespace torlaVia
         // Members
         // ---------------------------------------------
         private IntPtr _inspectorPtr;
+        private FuncDoubleDoubleDouble _kFunc;
 
         // ---------------------------------------------
         // static functions wrapping C++ functions
@@ -249,8 +250,9 @@ namespace torlaVia
 
         public void SetKFunction([MarshalAs(UnmanagedType.FunctionPtr)] FuncDoubleDoubleDouble kFuncCallbackPointer)
         {
-            // The marshalled function pointer lives only as long as the delegate, so the caller
-            // must keep kFuncCallbackPointer referenced for as long as native code may call it.
+            // The marshalled function pointer lives only as long as the delegate, so it is kept
+            // referenced for as long as this inspector, which native code may call it through.
+            _kFunc = kFuncCallbackPointer;
             Inspector_SetKFactorFunc(this._inspectorPtr, kFuncCallbackPointer);
         }
 
@@ -301,6 +303,7 @@ namespace torlaVia
         // Members
         // ---------------------------------------------
         readonly private IntPtr _inspectFileResultPtr;
+        readonly private Inspector _inspector;
 
         // ---------------------------------------------
         // static functions wrapping C++ functions
@@ -360,7 +363,9 @@ namespace torlaVia
 
         public InspectFileResult(ref Inspector inspector)
         {
-            // The result handle comes from the inspector, and InspectFileResult never deletes it.
+            // The result handle comes from the inspector, and InspectFileResult never deletes it;
+            // holding the inspector keeps it from being finalized while this object is used.
+            _inspector = inspector;
             _inspectFileResultPtr = inspector.GetResults();
         }
 
