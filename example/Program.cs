@@ -63,9 +63,7 @@ namespace example
                 SliceSamples = torlaVia.Defaults.profileRecognitionSlices,
                 Bins         = torlaVia.Defaults.profileRecognitionBins
             });
-            // Kept referenced until the inspector is disposed, as the native side may call it until then.
-            torlaVia.Inspector.FuncDoubleDoubleDouble kFactor = (radius, thickness) => torlaVia.Defaults.kFactor;
-            inspector.SetKFunction(kFactor);
+            inspector.SetKFunction((radius, thickness) => torlaVia.Defaults.kFactor);
             bool ok = inspector.Perform();
             var result = new torlaVia.InspectFileResult(ref inspector);
             if (!ok)
@@ -80,7 +78,6 @@ namespace example
                & Wrote(result.DumpFlatShapes(outputDir, "torlaVia", torlaVia.InspectFileResult.OutputFlatFmt.OutputFlatFmt_All), "torlaVia.x_t, torlaVia.dxf, torlaVia.svg")
                & Wrote(result.DumpBodies(outputDir, "torlaVia", torlaVia.InspectFileResult.OutputSolidFmt.OutputSolidFmt_STEP, 1.0), "torlaVia_<n>.step for each body");
             inspector.Dispose();
-            GC.KeepAlive(kFactor);
             Console.WriteLine("torlaVia: disposed the inspector");
             return ok;
         }
