@@ -520,11 +520,10 @@ namespace torlaVia
         public const double lineArcConversionTol            = 0.01;
 
         // metrics
-        public const double drawingDimAngTolRad             = 0.0017453292519943296;
         /// <summary>
-        /// The drawing angular tolerance defined just above is 0.0017453292519943296 rad, which is
-        /// 0.1 degree.
+        /// 0.0017453292519943296 rad is 0.1 degree.
         /// </summary>
+        public const double drawingDimAngTolRad             = 0.0017453292519943296;
         public const double circDetectionTol                = 0.5;
 
         // single-bend recognition
